@@ -595,7 +595,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 			return components.Length >= 4 ? components[3] : string.Empty;
 		}
 
-		private RHSession InitSession(int id, string visaResource, string ciuModel)
+		private unsafe RHSession InitSession(int id, string visaResource, string ciuModel)
 		{
 			switch (ciuModel)
 			{
