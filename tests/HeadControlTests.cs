@@ -9,12 +9,6 @@ namespace Tests
 {
     public class HeadControlTests
     {
-        private static ulong Latch(Rig rig, string name)
-        {
-            rig.Driver.ReadLatch(name, out var value);
-            return value;
-        }
-
         [Fact]
         public void InitializeSetsUpEachHeadByItsModel()
         {
@@ -29,7 +23,7 @@ namespace Tests
                 Assert.Equal((RhIfPortConfig.PrimaryAndDiversity, RhIfPortConfig.PrimaryAndDiversity), head.IfPorts);
                 Assert.Equal(RhTxPortConfig.InternalOnly, head.TxPort);
                 Assert.Null(head.LoPorts);
-                Assert.Equal(1UL, Latch(m1741, $"RH BD_ENABLE_CABLE_LOSS_OFFSET_{i}"));
+                Assert.Equal(1UL, m1741.Latch($"RH BD_ENABLE_CABLE_LOSS_OFFSET_{i}"));
             }
 
             Assert.True(m1740.Cards[0].DcPower);
@@ -64,7 +58,7 @@ namespace Tests
             var driver = rig.Driver;
 
             driver.WriteLatch("RH TEST_GAIN_1", 5);
-            Assert.Equal(5UL, Latch(rig, "RH TEST_GAIN_1"));
+            Assert.Equal(5UL, rig.Latch("RH TEST_GAIN_1"));
             Assert.Equal(5UL, rig.Heads.GetRhController(1).GetLatch("RH TEST_GAIN_1").Value);
             driver.GetLatchNames(out var names);
             Assert.Contains("RH TEST_GAIN_1", names);
@@ -73,10 +67,10 @@ namespace Tests
             driver.WriteLatch("RH TEST_GAIN_1", 9);
             driver.ReadLatchLock("RH TEST_GAIN_1", out var locked);
             Assert.True(locked);
-            Assert.Equal(5UL, Latch(rig, "RH TEST_GAIN_1"));
+            Assert.Equal(5UL, rig.Latch("RH TEST_GAIN_1"));
 
             driver.SetAddModOffset(1, 3);
-            Assert.Equal(3UL, Latch(rig, "RH BD_ATT_MOD_OFFSET_1"));
+            Assert.Equal(3UL, rig.Latch("RH BD_ATT_MOD_OFFSET_1"));
 
             Assert.Throws<FormatException>(() => driver.WriteLatch("RH TEST_GAIN", 1));
         }
@@ -86,17 +80,17 @@ namespace Tests
         {
             var m1741 = Rigs.M1741A.Value;
             m1741.Driver.SetInternalLoopbackPath(0, true);
-            Assert.Equal(1UL, Latch(m1741, "RH IF_LOOPBACK_ENABLE_0"));
+            Assert.Equal(1UL, m1741.Latch("RH IF_LOOPBACK_ENABLE_0"));
             m1741.Driver.SetInternalLoopbackPath(0, false);
-            Assert.Equal(0UL, Latch(m1741, "RH IF_LOOPBACK_ENABLE_0"));
+            Assert.Equal(0UL, m1741.Latch("RH IF_LOOPBACK_ENABLE_0"));
 
             var m1740 = Rigs.M1740A.Value;
             m1740.Driver.SetInternalLoopbackPath(0, true);
-            Assert.Equal(0UL, Latch(m1740, "RH C_IF_TX_SW5_0"));
-            Assert.Equal(0UL, Latch(m1740, "RH C_IF_RX_SW4_0"));
+            Assert.Equal(0UL, m1740.Latch("RH C_IF_TX_SW5_0"));
+            Assert.Equal(0UL, m1740.Latch("RH C_IF_RX_SW4_0"));
             m1740.Driver.SetM1740AInternalLoopbackPath(0, false);
-            Assert.Equal(1UL, Latch(m1740, "RH C_IF_TX_SW5_0"));
-            Assert.Equal(1UL, Latch(m1740, "RH C_IF_RX_SW4_0"));
+            Assert.Equal(1UL, m1740.Latch("RH C_IF_TX_SW5_0"));
+            Assert.Equal(1UL, m1740.Latch("RH C_IF_RX_SW4_0"));
         }
 
         [Fact]

@@ -10,7 +10,14 @@ using Xunit;
 
 namespace Tests
 {
-    public record Rig(MicroCiuDriver Driver, InstrumentServices Heads, SimulatedCiu[] Cards);
+    public record Rig(MicroCiuDriver Driver, InstrumentServices Heads, SimulatedCiu[] Cards)
+    {
+        public ulong Latch(string name)
+        {
+            Driver.ReadLatch(name, out var value);
+            return value;
+        }
+    }
 
     /// <summary>
     /// Connected and initialized drivers that tests share, since connecting waits two seconds a head.
