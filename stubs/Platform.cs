@@ -132,13 +132,11 @@ namespace Keysight.ObtPhysics.NG.E7760x
         public RhCompensatorConfig(int head, int port, double frequency, double level)
         {
             Head = head;
-            Port = port;
             Frequency = frequency;
             Level = level;
         }
 
         public int Head { get; }
-        public int Port { get; }
         public double Frequency { get; }
         public double Level { get; }
     }

@@ -85,12 +85,12 @@ namespace Tests
             Assert.Equal(0UL, m1741.Latch("RH IF_LOOPBACK_ENABLE_0"));
 
             var m1740 = Rigs.M1740A.Value;
-            m1740.Driver.SetInternalLoopbackPath(0, true);
-            Assert.Equal(0UL, m1740.Latch("RH C_IF_TX_SW5_0"));
-            Assert.Equal(0UL, m1740.Latch("RH C_IF_RX_SW4_0"));
-            m1740.Driver.SetM1740AInternalLoopbackPath(0, false);
+            m1740.Driver.SetInternalLoopbackPath(0, false);
             Assert.Equal(1UL, m1740.Latch("RH C_IF_TX_SW5_0"));
             Assert.Equal(1UL, m1740.Latch("RH C_IF_RX_SW4_0"));
+            m1740.Driver.SetM1740AInternalLoopbackPath(0, true);
+            Assert.Equal(0UL, m1740.Latch("RH C_IF_TX_SW5_0"));
+            Assert.Equal(0UL, m1740.Latch("RH C_IF_RX_SW4_0"));
         }
 
         [Fact]
