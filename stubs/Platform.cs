@@ -37,14 +37,14 @@ namespace Keysight.ObtPhysics.NG.E7760x
 
         public void Init() => HwId = Read(SimulatedCiu.HwIdRegister, 1)[0];
 
-        public byte[] Read(ushort reg, int count)
+        internal byte[] Read(ushort reg, int count)
         {
             var data = new byte[count];
             Transfer(reg, data, true);
             return data;
         }
 
-        public void Write(ushort reg, params byte[] data) => Transfer(reg, data, false);
+        internal void Write(ushort reg, params byte[] data) => Transfer(reg, data, false);
 
         private unsafe void Transfer(ushort reg, byte[] data, bool isRead)
         {
@@ -109,7 +109,7 @@ namespace Keysight.ObtPhysics.NG.E7760x
         /// </summary>
         public static InstrumentServices Latest { get; private set; }
 
-        public IReadOnlyList<RhController> Controllers => controllers;
+        internal IReadOnlyList<RhController> Controllers => controllers;
 
         public RhController GetRhController(int head) => controllers[head];
 
@@ -158,24 +158,26 @@ namespace Keysight.ObtPhysics.NG.E7760x
 
     public interface IRhCompensatorResult { }
 
-    public sealed class RhUcCompensatorResult : IRhCompensatorResult
+    /// <summary>
+    /// What the Tx and Rx compensation results have in common: the frequency plan and the settings.
+    /// </summary>
+    public abstract class RhCompensatorResult : IRhCompensatorResult
     {
         public double IFActualFreq { get; internal set; }
         public double LOFreq { get; internal set; }
-        public double IfPower { get; internal set; }
         public bool SpectrumReversal { get; internal set; }
         public int Channel { get; internal set; }
         public HwSettings HwSettings { get; internal set; }
     }
 
-    public sealed class RhDcCompensatorResult : IRhCompensatorResult
+    public sealed class RhUcCompensatorResult : RhCompensatorResult
     {
-        public double IFActualFreq { get; internal set; }
-        public double LOFreq { get; internal set; }
+        public double IfPower { get; internal set; }
+    }
+
+    public sealed class RhDcCompensatorResult : RhCompensatorResult
+    {
         public double RhGain { get; internal set; }
-        public bool SpectrumReversal { get; internal set; }
-        public int Channel { get; internal set; }
-        public HwSettings HwSettings { get; internal set; }
     }
 
     /// <summary>
@@ -207,20 +209,14 @@ namespace Keysight.ObtPhysics.NG.E7760x
         public void UpdateRhOutputPower(RhUcCompensatorConfig config, RhUcCompensatorResult result, bool useTemperatureCompensation)
         {
             var level = config.Level + Drift(config.Head, useTemperatureCompensation);
-            result.LOFreq = Math.Floor((config.Frequency - MinIf) / LoGrid) * LoGrid;
-            result.IFActualFreq = config.Frequency - result.LOFreq;
-            result.SpectrumReversal = false;
-            result.Channel = Band(config.Frequency);
+            Plan(result, config.Frequency, Math.Floor((config.Frequency - MinIf) / LoGrid) * LoGrid);
             result.IfPower = level - UpconverterGain + 20 * Math.Log10(config.RMS);
             result.HwSettings = new HwSettings(MaxOutputLevel - level);
         }
 
         public void UpdateRhGain(RhDcCompensatorConfig config, double level, RhDcCompensatorResult result, bool useTemperatureCompensation)
         {
-            result.LOFreq = Math.Ceiling((config.Frequency + MinIf) / LoGrid) * LoGrid;
-            result.IFActualFreq = result.LOFreq - config.Frequency;
-            result.SpectrumReversal = true;
-            result.Channel = Band(config.Frequency);
+            Plan(result, config.Frequency, Math.Ceiling((config.Frequency + MinIf) / LoGrid) * LoGrid);
             result.RhGain = RxIfTarget - level + Drift(config.Head, useTemperatureCompensation);
             result.HwSettings = new HwSettings(MaxRxGain - result.RhGain);
         }
@@ -247,7 +243,16 @@ namespace Keysight.ObtPhysics.NG.E7760x
             ? TemperatureCoefficient * (InstrumentServices.GetRhController(head).GetTemperatureValue(false) - 25)
             : 0;
 
-        private static int Band(double frequency) => (int)(frequency / 1e9);
+        /// <summary>
+        /// IF = |RF - LO|, inverted when the LO is above the RF; the band is the RF in whole GHz.
+        /// </summary>
+        private static void Plan(RhCompensatorResult result, double frequency, double lo)
+        {
+            result.LOFreq = lo;
+            result.IFActualFreq = Math.Abs(frequency - lo);
+            result.SpectrumReversal = lo > frequency;
+            result.Channel = (int)(frequency / 1e9);
+        }
     }
 }
 

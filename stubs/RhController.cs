@@ -24,7 +24,7 @@ namespace Keysight.ObtPhysics.NG.E7760x
         internal RhController(RHSession session) => this.session = session;
 
         public int HwId => session.hwId;
-        public IEnumerable<string> LatchNames => latches.Keys;
+        internal IEnumerable<string> LatchNames => latches.Keys;
         public (RhIfPortConfig, RhIfPortConfig)? IfPorts { get; private set; }
         public RhTxPortConfig? TxPort { get; private set; }
         public (RhLoPortConfig, RhLoPortConfig)? LoPorts { get; private set; }
