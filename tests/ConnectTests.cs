@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Keysight.ModularInstruments.MicroCiuDriver;
+using Keysight.ModularInstruments.MicroCiuDriver.PxiCiu;
 using Stubs;
 using Xunit;
 
@@ -38,6 +39,18 @@ namespace Tests
             Assert.Equal("Remote head 0: hardware ID 0|Remote head 1: hardware ID 7",
                 output.ToString().Trim().ReplaceLineEndings("|"));
             Assert.True(SimulatedCiu.For("connect-b1").IsOpen && SimulatedCiu.For("connect-b1").DcPower);
+        }
+
+        [Fact]
+        public void M9353BWrapperConnectsAgainAfterClose()
+        {
+            var wrapper = new M9353BWrapper("reopen-b0");
+            wrapper.Initialize();
+            wrapper.SetDcPowerState(true);
+            wrapper.Close();
+
+            wrapper.Initialize();
+            Assert.True(SimulatedCiu.For("reopen-b0").IsOpen);
         }
 
         [Fact]

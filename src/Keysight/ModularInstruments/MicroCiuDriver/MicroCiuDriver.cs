@@ -265,7 +265,8 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 				for (int i = 0; i < 3; i++)
 				{
 					double points;
-					this.DiagnosticsSupport.ReadTestpoint(nodeName, out points);
+					if (!this.DiagnosticsSupport.ReadTestpoint(nodeName, out points))
+						throw new Exception($"Unable to read testpoint {nodeName}");
 					voltsSum += points;
 				}
 				voltsSum /= 3;
@@ -366,14 +367,18 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 		{
 			try
 			{
-				for (int i = 0; i < this.sessions.Length; i++)
+				try
 				{
-					platform.InstrumentServices.GetRhController(i).SetRfPower(false);
+					for (int i = 0; i < this.sessions.Length; i++)
+					{
+						platform.InstrumentServices.GetRhController(i).SetRfPower(false);
+					}
 				}
+				catch
+				{ }
 
-				// The DC power loop and the close loop run only if RF power-off succeeded on every
-				// head. Any exception is swallowed, but the sessions are still disposed
-				// afterwards.
+				// The DC power loop and the close loop run even if RF power-off failed on a head.
+				// Any exception is swallowed, but the sessions are still disposed afterwards.
 				foreach (var controller in this.controllers)
 				{
 					controller.SetDcPowerState(false);

@@ -21,11 +21,12 @@ namespace Keysight.ModularInstruments.MicroCiuDriver.PxiCiu
 
         public void Close()
         {
-            // DC power is switched off and the head handle released only when the head reports
-            // power on.
-            if (headApi != null && headApi.GetDCPowerState())
+            // DC power is switched off when the head reports power on; the head handle is always
+            // released.
+            if (headApi != null)
             {
-                headApi.SetDCPowerState(false);
+                if (headApi.GetDCPowerState())
+                    headApi.SetDCPowerState(false);
                 headApi.Close();
                 headApi = null;
             }
@@ -121,15 +122,15 @@ namespace Keysight.ModularInstruments.MicroCiuDriver.PxiCiu
             // starts from a fresh session.
             if (driver != null)
             {
-                headApi.Close();
+                headApi?.Close();
                 driver.Close();                
                 driver = null;
                 headApi = null;
             }
 
             var mInitFactory = new InstrumentFactory();
-            // If the factory does not return an IM9353B, driver and headApi are left null.
-            driver = mInitFactory.Create(resourceName, false, string.Empty) as IM9353B;
+            // If the factory does not return an IM9353B, the cast fails and names the type it got.
+            driver = (IM9353B)mInitFactory.Create(resourceName, false, string.Empty);
             headApi = driver?.GetRemoteHead("RemoteHead1");
         }
 
