@@ -1,11 +1,11 @@
-using global::Keysight.LORROVIK.mmWave;
-using global::Keysight.LORROVIK.mmWave.Calibration;
-using global::Keysight.ModularInstruments.MicroCiuDriver.PxiCiu;
-using global::Keysight.ObtPhysics;
-using global::Keysight.ObtPhysics.NG.Core;
-using global::Keysight.ObtPhysics.NG.Core.DspLib;
-using global::Keysight.ObtPhysics.NG.Core.IO;
-using global::Keysight.ObtPhysics.NG.E7760x;
+using Keysight.LORROVIK.mmWave;
+using Keysight.LORROVIK.mmWave.Calibration;
+using Keysight.ModularInstruments.MicroCiuDriver.PxiCiu;
+using Keysight.ObtPhysics;
+using Keysight.ObtPhysics.NG.Core;
+using Keysight.ObtPhysics.NG.Core.DspLib;
+using Keysight.ObtPhysics.NG.Core.IO;
+using Keysight.ObtPhysics.NG.E7760x;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -61,7 +61,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 				this.sessions = visaResources.Select((t, i) => this.InitSession(i, t, ciuModel)).ToArray();
 
 				// Register the sessions in our singleton
-				global::Keysight.ObtPhysics.NG.E7760x.InstrumentServices.RegisterRhSessions(this.sessions);
+				Keysight.ObtPhysics.NG.E7760x.InstrumentServices.RegisterRhSessions(this.sessions);
 
 				// MAX_RH is set from the number of sessions actually created, so it must follow
 				// the session array and not the resource list.
