@@ -162,18 +162,18 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 		public bool MeasureAnalogTestPoint(string name, out double value)
 		{
 			bool success = true;
-			double x = 0;
+			double sum = 0;
 			for (int i = 1; i <= 10; ++i)
 			{
-				double y;
-				success = this.DiagnosticsSupport.ReadTestpoint(name, out y);
+				double reading;
+				success = this.DiagnosticsSupport.ReadTestpoint(name, out reading);
 				if (!success)
 					break;
 
-				x += y;
+				sum += reading;
 			}
 
-			value = x / 10;
+			value = sum / 10;
 			return success;
 		}
 
@@ -264,10 +264,10 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 				double voltsSum = 0;
 				for (int i = 0; i < 3; i++)
 				{
-					double points;
-					if (!this.DiagnosticsSupport.ReadTestpoint(nodeName, out points))
+					double volts;
+					if (!this.DiagnosticsSupport.ReadTestpoint(nodeName, out volts))
 						throw new Exception($"Unable to read testpoint {nodeName}");
-					voltsSum += points;
+					voltsSum += volts;
 				}
 				voltsSum /= 3;
 				return voltsSum;
