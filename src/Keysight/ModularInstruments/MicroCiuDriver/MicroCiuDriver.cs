@@ -76,10 +76,9 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 				// Reading sessions[0] assumes at least one VISA resource; an empty collection
 				// fails here with an index error.
 				this.sessions[0].RhControl.DumpLog(this.sessions[0]);
-				var logs = hardwareInfo.ToArray();
 				for (int i = 0; i < hardwareInfo.Count; i++)
 				{
-					Console.WriteLine(logs[i]);
+					Console.WriteLine(hardwareInfo[i]);
 				}
 				UseTemperatureCompensation = true;
 				// Hardware ID 233 selects the M1740A code paths throughout this class; only the
@@ -302,7 +301,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 
 			// Averages three raw latch readings and divides by 1000; for example readings of 1200,
 			// 1203 and 1206 give 1.203.
-			voltsSum = Convert.ToDouble(voltsSum / 3) / 1000;
+			voltsSum = voltsSum / 3 / 1000;
 
 			return voltsSum;
 		}
@@ -353,7 +352,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 			string latchName = $"RH IF_LOOPBACK_ENABLE_{headIndex}";
 			ulong latchVal;
 			this.DiagnosticsSupport.ReadLatch(latchName, out latchVal);
-			return latchVal == 0 ? false : true;
+			return latchVal != 0;
 		}
 
 
@@ -412,7 +411,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 			var startFrequency = -1.0 * bandwidth / 2;
 			// 256 points spread over the whole bandwidth, 255 steps apart. For example, 1.5e9
 			// gives steps of about 5.88 MHz starting at -750 MHz.
-			var stepSizeFrequency = bandwidth / (255);
+			var stepSizeFrequency = bandwidth / 255;
 			// Level offsets are stored in every second slot, so 512 entries hold 256 values and
 			// the odd slots stay zero.
 			double[] offsetsLevel = new double[512];
@@ -445,7 +444,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 				band = compResult.Channel;
 
 				for (int count = 0; count < 256; count++)
-					offsetsLevel[2 * count] = (20.0) * Math.Log10(platform.QueryFlatness(headIndex, compResult, (int)(startFrequency + (count) * stepSizeFrequency)).Mag());
+					offsetsLevel[2 * count] = 20.0 * Math.Log10(platform.QueryFlatness(headIndex, compResult, (int)(startFrequency + count * stepSizeFrequency)).Mag());
 
 				// Slot 256 is point 128, the sample nearest the centre of the band. Subtracting it
 				// makes the centre offset zero.
@@ -495,7 +494,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 
 			var bandwidth = Bandwidth(rfFrequency);
 			var startFrequency = -1.0 * bandwidth / 2;
-			var stepSizeFrequency = bandwidth / (255);
+			var stepSizeFrequency = bandwidth / 255;
 			double[] offsetsLevel = new double[512];
 			double[] offsetsFrequency = new double[256];
 			double corrLvl;
@@ -571,7 +570,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 			// Unlike the Tx path, the flatness is read outside the lock, so a concurrent
 			// configuration of the same head can change the hardware before it is read.
 			for (int count = 0; count < 256; count++)
-				offsetsLevel[2 * count] = (20.0) * Math.Log10(platform.QueryFlatness(headIndex, compResult, (int)(startFrequency + (count) * stepSizeFrequency)).Mag());
+				offsetsLevel[2 * count] = 20.0 * Math.Log10(platform.QueryFlatness(headIndex, compResult, (int)(startFrequency + count * stepSizeFrequency)).Mag());
 
 			corrLvl = offsetsLevel[256];
 
@@ -615,7 +614,7 @@ namespace Keysight.ModularInstruments.MicroCiuDriver
 				default:
 					// Only the two listed CIU models are accepted; any other string fails when the
 					// first session is created.
-					throw (new Exception($"Unknown MicroCiu Model {ciuModel}"));
+					throw new Exception($"Unknown MicroCiu Model {ciuModel}");
 			}
 
 			try

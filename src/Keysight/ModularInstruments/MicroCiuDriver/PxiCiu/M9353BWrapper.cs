@@ -128,9 +128,8 @@ namespace Keysight.ModularInstruments.MicroCiuDriver.PxiCiu
                 headApi = null;
             }
 
-            var mInitFactory = new InstrumentFactory();
             // If the factory does not return an IM9353B, the cast fails and names the type it got.
-            driver = (IM9353B)mInitFactory.Create(resourceName, false, string.Empty);
+            driver = (IM9353B)new InstrumentFactory().Create(resourceName, false, string.Empty);
             headApi = driver?.GetRemoteHead("RemoteHead1");
         }
 
